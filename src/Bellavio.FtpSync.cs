@@ -199,16 +199,13 @@ namespace Bellavio.FtpSync
             try 
             {
               ftp.Delete(remoteFile);
+              filesDeleted++;
             }
             catch (FTPException)
             {
               // If it wasn't a file, it was a directory (we hope)
               RecursiveDeleteDirectory(remoteFile);
             }
-              
-            // This counts one per remote name removed at this level, whether it was a file or a
-            // directory, so a deleted directory also adds to the file count.
-            filesDeleted++;
           }
         }
       }
@@ -282,7 +279,7 @@ namespace Bellavio.FtpSync
           {
             // Any FTPException from Delete is taken to mean the entry may be a directory; the
             // recursive call below then decides whether it really was one.
-            DebugSpew("Attempting to delete {0} during recursive delete", dir);
+            DebugSpew("Attempting to delete {0} during recursive delete", entry);
             ftp.Delete(entry);
             // If we don't get an exception, the delete was successful
             filesDeleted++;
@@ -295,7 +292,7 @@ namespace Bellavio.FtpSync
           // If the delete failed...
           if (!deleted)
           {
-            DebugSpew("Delete of {0} failed. Might be directory. Attempting recursive delete.", dir);
+            DebugSpew("Delete of {0} failed. Might be directory. Attempting recursive delete.", entry);
             // ...it was probably a directory. Try removing it recursively.
             deleted = RecursiveDeleteDirectory(entry);
           }
