@@ -29,9 +29,9 @@ namespace com.enterprisedt.net.ftp
 
   public class FTPClient
   {
-    // The program has no port option, so the standard FTP port is used.
     private readonly FtpClient client;
 
+    // The program has no port option, so the standard FTP port is used.
     public FTPClient(string remoteHost)
     {
       client = new FtpClient(remoteHost, 21);
