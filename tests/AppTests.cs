@@ -52,11 +52,11 @@ namespace Bellavio.FtpSync.Tests
     // Runs the built program as a user would, in a process of its own, and returns what it prints.
     private static string Run(params string[] args)
     {
-      ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+      ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
       info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ftpsync.dll"));
       foreach (string arg in args) info.ArgumentList.Add(arg);
       using Process process = Process.Start(info);
-      string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+      string output = process.StandardOutput.ReadToEnd();
       process.WaitForExit();
       return output;
     }
