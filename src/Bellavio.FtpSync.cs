@@ -167,7 +167,7 @@ namespace Bellavio.FtpSync
       {
         string dirPath = Path.GetFullPath(dir);
         string dirName = Path.GetFileName(dirPath);
-        if (!ShouldIgnore(ignoreDirs, Path.GetFileName(dirName))) 
+        if (!ShouldIgnore(ignoreDirs, dirName)) 
         {
           dirPaths.Add(dirPath);
           dirNames.Add(dirName);
