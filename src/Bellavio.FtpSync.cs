@@ -435,8 +435,7 @@ namespace Bellavio.FtpSync
     {
       if (debug)
       {
-        string formatted = string.Format(format, args);
-        Console.WriteLine(formatted);
+        Console.WriteLine(string.Format(format, args));
       }
     }
 
